@@ -84,25 +84,25 @@ public static class Conversions
         // Ground track is withheld below 5 kt ground speed. Wind speed rejects negatives, and
         // outside air temperature passes only strictly between -100 and 70 °C.
         return new AppExtras(
-            Vs0: vs0,
-            Vs1: vs1,
-            Vno: vc,
-            Barber: barber,
-            ApEngaged: e.AutopilotMaster > 0.5,
-            HeadingBug: double.IsFinite(e.HeadingBugDegrees)
+            StallLandingMps: vs0,
+            StallCleanMps: vs1,
+            CruiseMps: vc,
+            MaxSpeedMps: barber,
+            AutopilotOn: e.AutopilotMaster > 0.5,
+            HeadingBugDegrees: double.IsFinite(e.HeadingBugDegrees)
                 ? Normalize360(e.HeadingBugDegrees) : null,
-            AltitudeBug: double.IsFinite(e.AltitudeBugFeet)
+            SelectedAltitudeMeters: double.IsFinite(e.AltitudeBugFeet)
                 ? e.AltitudeBugFeet * MetersPerFoot : null,
-            WindDirection: double.IsFinite(e.WindDirectionDegrees)
+            WindFromTrueDegrees: double.IsFinite(e.WindDirectionDegrees)
                 ? Normalize360(e.WindDirectionDegrees) : null,
-            WindSpeed: double.IsFinite(e.WindKnots) && e.WindKnots >= 0
+            WindMps: double.IsFinite(e.WindKnots) && e.WindKnots >= 0
                 ? e.WindKnots * MetersPerSecondPerKnot : null,
-            Oat: double.IsFinite(e.OutsideAirTempCelsius)
+            OutsideAirTempCelsius: double.IsFinite(e.OutsideAirTempCelsius)
                 && e.OutsideAirTempCelsius > -100 && e.OutsideAirTempCelsius < 70
                     ? e.OutsideAirTempCelsius : null,
-            TrueHeading: double.IsFinite(e.HeadingTrueDegrees)
+            HeadingTrueDegrees: double.IsFinite(e.HeadingTrueDegrees)
                 ? Normalize360(e.HeadingTrueDegrees) : null,
-            GroundTrack: groundSpeedKnots >= 5 && double.IsFinite(e.GroundTrackMagneticDegrees)
+            GroundTrackDegrees: groundSpeedKnots >= 5 && double.IsFinite(e.GroundTrackMagneticDegrees)
                 ? Normalize360(e.GroundTrackMagneticDegrees) : null);
     }
 
@@ -182,16 +182,16 @@ public static class Conversions
         // halves to even, so 725 becomes 700. The FLC airspeed is rounded to a whole knot and only
         // shown when positive.
         return new AppAutopilot(
-            Master: master,
+            Ap: master,
             Fd: fd,
-            YawDamper: On(a.YawDamper),
+            Yd: On(a.YawDamper),
             Lateral: lat,
             LateralArmed: latArm,
             Vertical: vertical,
             VerticalArmed: arms.Count > 0 ? string.Join(" ", arms) : null,
-            VerticalTarget: vertical == "VS" && double.IsFinite(a.VerticalSpeedFpm)
+            VerticalSpeedFpm: vertical == "VS" && double.IsFinite(a.VerticalSpeedFpm)
                 ? Math.Round(a.VerticalSpeedFpm / 50) * 50 : null,
-            AirspeedTarget: vertical == "FLC" && double.IsFinite(a.AirspeedHoldKnots)
+            AirspeedKnots: vertical == "FLC" && double.IsFinite(a.AirspeedHoldKnots)
                 && a.AirspeedHoldKnots > 0 ? Math.Round(a.AirspeedHoldKnots) : null);
     }
 
@@ -211,7 +211,7 @@ public static class Conversions
                 return new AppNav("GPS", bug, null, null, null);
             double? cross = double.IsFinite(n.GpsCrossTrackNm) ? n.GpsCrossTrackNm : null;
             // The cross-track value is negated, divided by the 2 nm full scale and clamped: 0.5 nm
-            // gives -0.25, and 3 nm gives -1. The offset field carries the unsigned cross-track in
+            // gives -0.25, and 3 nm gives -1. The CrossTrackNm field carries the unsigned cross-track in
             // nm.
             double? cdi = cross is { } ct ? Math.Clamp(-1.0 * ct / GpsFullScaleNm, -1.0, 1.0) : null;
             return new AppNav("GPS", bug, cdi, cross is { } a ? Math.Abs(a) : null, null);
@@ -220,15 +220,15 @@ public static class Conversions
         if (!double.IsFinite(n.Nav1ObsDegrees)) return null;
         // A non-finite to/from value becomes 0, which fails the validity check below.
         int toFrom = double.IsFinite(n.Nav1ToFrom) ? (int)Math.Round(n.Nav1ToFrom) : 0;
-        // Valid needs a signal and a to/from of 1 or 2. FromFlag is true for 1 and false for 2.
+        // Valid needs a signal and a to/from of 1 or 2. To is true for 1 and false for 2.
         // Both the needle and the flag are null when the reading is invalid.
         bool valid = n.Nav1HasSignal > 0.5 && toFrom is 1 or 2;
         return new AppNav(
             Source: "NAV1",
-            Bug: Normalize360(n.Nav1ObsDegrees),
-            Cdi: valid ? Math.Clamp(NavCdiSign * n.Nav1Cdi / 127.0, -1.0, 1.0) : null,
-            OffsetDegrees: null,
-            FromFlag: valid ? toFrom == 1 : null);
+            CourseDegrees: Normalize360(n.Nav1ObsDegrees),
+            Deviation: valid ? Math.Clamp(NavCdiSign * n.Nav1Cdi / 127.0, -1.0, 1.0) : null,
+            CrossTrackNm: null,
+            To: valid ? toFrom == 1 : null);
     }
 
     // Engine and airframe readouts. Non-finite or out-of-range values map to null;

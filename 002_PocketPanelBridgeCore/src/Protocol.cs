@@ -44,6 +44,3 @@ public static class Commands
 
     public const int MaxNameLength = 40;
 }
-
-/// <summary>How a flyTo run ended.</summary>
-public enum FlyToEnd { Arrived, PilotTookOver, Stopped }
