@@ -152,7 +152,7 @@ public sealed class BridgeEngine : IDisposable
                         FlyToEnd = fresh ? _flyTo.LastEnd switch
                         {
                             FlyToEnd.Arrived => "arrived",
-                            FlyToEnd.Pilot => "pilot",
+                            FlyToEnd.PilotTookOver => "pilot",
                             _ => "stopped",
                         } : null,
                         FlyToEndIdent = fresh ? _flyTo.LastEndIdent : null,

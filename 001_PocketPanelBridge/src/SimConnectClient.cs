@@ -601,21 +601,21 @@ public sealed class SimConnectClient : IDisposable
             Latest = new SimSnapshot(
                 AircraftTitle: d.Title ?? "",
                 Paused: _paused,
-                IndicatedAirspeed: d.IndicatedAirspeed,
-                GroundVelocity: d.GroundVelocity,
-                IndicatedAltitude: d.IndicatedAltitude,
-                KohlsmanHg: d.KohlsmanHg,
-                AttitudePitch: d.AttitudePitch,
-                AttitudeBank: d.AttitudeBank,
-                HeadingIndicator: d.HeadingIndicator,
-                HeadingMagnetic: d.HeadingMagnetic,
-                VerticalSpeed: d.VerticalSpeed,
-                TurnRate: d.TurnRate,
-                TurnBall: d.TurnBall,
+                IndicatedAirspeedKnots: d.IndicatedAirspeed,
+                GroundSpeedKnots: d.GroundVelocity,
+                IndicatedAltitudeFeet: d.IndicatedAltitude,
+                KohlsmanInHg: d.KohlsmanHg,
+                AttitudePitchDegrees: d.AttitudePitch,
+                AttitudeBankDegrees: d.AttitudeBank,
+                HeadingIndicatorDegrees: d.HeadingIndicator,
+                HeadingMagneticDegrees: d.HeadingMagnetic,
+                VerticalSpeedFeetPerMinute: d.VerticalSpeed,
+                TurnRateDegreesPerSecond: d.TurnRate,
+                TurnBallPosition: d.TurnBall,
                 GForce: d.GForce,
-                Latitude: d.Latitude,
-                Longitude: d.Longitude,
-                AltAboveGround: d.AltAboveGround);
+                LatitudeDegrees: d.Latitude,
+                LongitudeDegrees: d.Longitude,
+                AltitudeAboveGroundFeet: d.AltAboveGround);
             // The local arrival time, set only for flight data.
             LatestReceivedUtc = DateTime.UtcNow;
             SnapshotsReceived++;

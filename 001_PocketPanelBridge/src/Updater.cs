@@ -65,8 +65,8 @@ public static class Updater
         using (var response = await Http.GetAsync(info.Url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
         {
             response.EnsureSuccessStatusCode();
-            await using var source = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-            await using var target = File.Create(NewPath);
+            using var source = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            using var target = File.Create(NewPath);
             var buffer = new byte[81920];
             long done = 0;
             var lastPercent = -1;
