@@ -17,7 +17,9 @@ public sealed class UdpCommandListener : IDisposable
 
     public UdpCommandListener(int port)
     {
-        _client = new UdpClient(new IPEndPoint(IPAddress.Any, port));
+        // Exclusive, so a second bridge cannot share the port (Mono would otherwise allow it).
+        _client = new UdpClient(AddressFamily.InterNetwork) { ExclusiveAddressUse = true };
+        _client.Client.Bind(new IPEndPoint(IPAddress.Any, port));
         new Thread(Receive) { IsBackground = true, Name = "PocketPanel commands" }.Start();
     }
 
