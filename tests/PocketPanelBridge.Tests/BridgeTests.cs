@@ -132,6 +132,38 @@ public class BridgeTests : IClassFixture<SimFixture>
     }
 
     [Fact]
+    public void FlyToSteersWithTheAutopilotAndStops()
+    {
+        using var engine = new BridgeEngine();
+        using var phone = new Phone();
+        engine.Start();
+        phone.Send((seq, now) => CommandPacket.Hello(seq, now, "Pixel"));
+        phone.Next(p => p.Aircraft != null);
+
+        // Due north of the aircraft, 3000 m (9843 ft) up: heading hold on, climb to it.
+        phone.Send((seq, now) => CommandPacket.FlyTo(seq, now, 60.5, 10.6, "engm", engage: true, altitudeMeters: 3000));
+        var flying = phone.Next(p => p.FlyToIdent != null);
+        Assert.Equal("ENGM", flying.FlyToIdent);
+        Assert.Equal("ap", flying.FlyToMode);
+        Assert.Equal(3000, flying.FlyToAltitudeMeters);
+        Assert.True(flying.FlyToDistanceNm > 30);
+        var log = _sim.LogLines();
+        Assert.Contains("AUTOPILOT_ON 0", log);
+        Assert.Contains("AP_HDG_HOLD_ON 0", log);
+        Assert.Contains("AP_ALT_VAR_SET_ENGLISH 9843", log);
+        Assert.Contains("AP_VS_VAR_SET_ENGLISH 500", log);
+        Assert.Contains("AP_VS_ON 0", log);
+        // True bearing 0, magnetic = true - 2 here: the bug goes to 358 (drift from track adds 2 more).
+        Assert.Contains(log, l => l.StartsWith("HEADING_BUG_SET 0") || l.StartsWith("HEADING_BUG_SET 358"));
+
+        phone.Send((seq, now) => CommandPacket.Simple("flyToStop", seq, now));
+        var stopped = phone.Next(p => p.FlyToEnd != null);
+        Assert.Equal("stopped", stopped.FlyToEnd);
+        Assert.Equal("ENGM", stopped.FlyToEndIdent);
+        Assert.Null(stopped.FlyToIdent);
+    }
+
+    [Fact]
     public void ClientConnectsSetsQnhAndNoticesTheSimGoing()
     {
         using var client = new SimConnectClient();
