@@ -22,12 +22,19 @@ public sealed class SimFixture : IDisposable
     public SimFixture()
     {
         Directory.CreateDirectory(Folder);
-        File.Copy(Path.Combine(Root, "stubs", "sim-state.txt"), State);
+        Reset();
         Environment.SetEnvironmentVariable("POCKETPANEL_SIM_STATE", State);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
         Environment.SetEnvironmentVariable("POCKETPANEL_FIREWALL_FILE", Path.Combine(Folder, "firewall-rules"));
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    /// <summary>The sim running again with the example state, and an empty log.</summary>
+    public void Reset()
+    {
+        if (!File.Exists(State)) File.Copy(Path.Combine(Root, "stubs", "sim-state.txt"), State);
+        File.Delete(Log);
     }
 
     public string[] LogLines() => File.Exists(Log) ? File.ReadAllLines(Log) : [];
@@ -58,11 +65,7 @@ public sealed class Phone : IDisposable
 
     public Phone() => _telemetry.Client.ReceiveTimeout = 3000;
 
-    public void Send(Func<long, DateTimeOffset, byte[]> build)
-    {
-        var bytes = build(++_sequence, DateTimeOffset.UtcNow);
-        _commands.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, Protocol.CommandPort));
-    }
+    public void Send(Func<long, DateTimeOffset, byte[]> build) => SendRaw(build(++_sequence, DateTimeOffset.UtcNow));
 
     public void SendRaw(byte[] bytes) => _commands.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, Protocol.CommandPort));
 
@@ -92,8 +95,7 @@ public class BridgeTests : IClassFixture<SimFixture>
     public BridgeTests(SimFixture sim)
     {
         _sim = sim;
-        if (!File.Exists(sim.State)) File.Copy(Path.Combine(SimFixture.Root, "stubs", "sim-state.txt"), sim.State);
-        File.Delete(sim.Log);
+        sim.Reset();
     }
 
     [Fact]
