@@ -216,7 +216,7 @@ public class BridgeTests : IClassFixture<SimFixture>
     public void ConsoleModeShowsTheSimAndStopsOnCtrlC()
     {
         var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PocketPanelBridge.exe");
-        var start = new ProcessStartInfo("script", $"-qec \"stty cols 120; timeout -s INT 4 mono '{exe}' --console\" /dev/null")
+        var start = new ProcessStartInfo("script", $"-qec \"stty cols 120; timeout --foreground -s INT 4 mono '{exe}' --console\" /dev/null")
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true,
         };
