@@ -86,8 +86,9 @@ public sealed class BridgeEngine : IDisposable
 
     public void Run()
     {
-        // Set here as well, so Run also loops when called directly instead of through Start.
-        _running = true;
+        // Set here as well, so Run also loops when called directly instead of through Start. The
+        // loop thread leaves it to Start, so a Stop that comes before the thread gets here holds.
+        if (Thread.CurrentThread != _thread) _running = true;
         var nextData = DateTime.MinValue;
         var nextDiscovery = DateTime.MinValue;
         while (_running)
