@@ -65,8 +65,8 @@ public sealed class BridgeEngine : IDisposable
     public BridgeEngine()
     {
         // Commands arrive on one port and packets leave on the other.
-        _commands = new UdpCommandListener(47432);
-        Udp = new UdpBroadcaster(47431);
+        _commands = new UdpCommandListener(Protocol.CommandPort);
+        Udp = new UdpBroadcaster(Protocol.Port);
     }
 
     public void Start()
@@ -159,7 +159,7 @@ public sealed class BridgeEngine : IDisposable
                         FlyToEndIdent = fresh ? _flyTo.LastEndIdent : null,
                         FlyToMode = !_flyTo.Active ? null : _flyTo.Engage ? "ap" : "guide",
                         FlyToAltitudeMeters = _flyTo.Active && _flyTo.Engage && _flyTo.TargetAltitudeFeet is { } tA
-                            ? Math.Round(tA * 0.3048, 1) : null,
+                            ? Math.Round(tA * Conversions.MetersPerFoot, 1) : null,
                         AutopilotAvailable = Sim.LatestExtras is { } ep ? ep.AutopilotAvailable > 0.5 : null,
                     };
                 }
@@ -195,19 +195,19 @@ public sealed class BridgeEngine : IDisposable
         {
             switch (command.Command)
             {
-                case "hello":
+                case Commands.Hello:
                     Phones.Seen(sender.Address, command.DisplayName, now);
                     break;
-                case "setQnh" when command.QnhHpa is { } hpa:
+                case Commands.SetQnh when command.QnhHpa is { } hpa:
                     // The sim's Kohlsman setting is converted from inHg to hPa for the filter, for
                     // example 29.92 inHg becomes about 1013.2 hPa; when the filter declines,
                     // nothing is sent and LastCommand is left as it was.
-                    if (!_qnhFilter.ShouldSend(hpa, Sim.Latest is { } s ? s.KohlsmanInHg * 33.8638866667 : null, now))
+                    if (!_qnhFilter.ShouldSend(hpa, Sim.Latest is { } s ? s.KohlsmanInHg * Conversions.HpaPerInHg : null, now))
                         break;
                     var ok = Sim.SetQnh(hpa);
-                    LastCommand = $"{DateTime.Now:HH:mm:ss}  QNH {hpa:F0} hPa ({hpa / 33.8638866667:F2} inHg) ← {sender.Address}  {(ok ? "→ MSFS" : "(MSFS not connected)")}";
+                    LastCommand = $"{DateTime.Now:HH:mm:ss}  QNH {hpa:F0} hPa ({hpa / Conversions.HpaPerInHg:F2} inHg) ← {sender.Address}  {(ok ? "→ MSFS" : "(MSFS not connected)")}";
                     break;
-                case "flyTo" when command.Latitude is { } lat && command.Longitude is { } lon:
+                case Commands.FlyTo when command.Latitude is { } lat && command.Longitude is { } lon:
                 {
                     var ident = command.CleanIdent;
                     var engage = command.Engage ?? true;
@@ -264,13 +264,13 @@ public sealed class BridgeEngine : IDisposable
                     LastCommand = $"{DateTime.Now:HH:mm:ss}  fly to {ident} ← {sender.Address}  → {mode}";
                     break;
                 }
-                case "flyToStop":
+                case Commands.FlyToStop:
                     // A stop with no active fly-to is ignored, leaving LastCommand unchanged.
                     if (!_flyTo.Active) break;
                     LastCommand = $"{DateTime.Now:HH:mm:ss}  stop fly to {_flyTo.Ident} ← {sender.Address}";
                     _flyTo.Stop(FlyToEnd.Stopped, now);
                     break;
-                case "toggleCdi":
+                case Commands.ToggleCdi:
                     // A toggle is not idempotent, because a resent packet would flip the source
                     // back, so each sender and sequence pair is acted on only the first time.
                     if (_once.FirstTime(sender.Address.ToString(), command.Sequence, now))

@@ -43,9 +43,9 @@ public static class ConsoleView
         // connected.
         IReadOnlyList<ConnectedPhone> phones = engine.Phones.Active(DateTime.UtcNow);
         sb.AppendLine($"Phones            : {(phones.Count == 0 ? "—" : string.Join(", ", phones.Select(p => $"{p.Name} ({p.Address})")))}");
-        // The port in the fallback hint is the literal written here and is not read from the
+        // The port in the fallback hint is the protocol's command port and is not read from the
         // engine.
-        sb.AppendLine($"Last phone command: {engine.LastCommand ?? $"— (listening on UDP {47432})"}");
+        sb.AppendLine($"Last phone command: {engine.LastCommand ?? $"— (listening on UDP {Protocol.CommandPort})"}");
 
         SimSnapshot? s = sim.Latest;
         sb.AppendLine($"Aircraft          : {(s == null ? "—" : s.AircraftTitle)}");
@@ -185,7 +185,7 @@ public static class ConsoleView
     /// Converts m/s back to knots for display (one knot is 0.51444… m/s), for example 30.87 m/s
     /// gives 60 kt, and null gives a dash of the same width.
     /// </summary>
-    private static string FmtSpeed(double? mps) => mps is double v ? $"{v / 0.5144444444444445,8:F0} kt" : "       —";
+    private static string FmtSpeed(double? mps) => mps is double v ? $"{v / Conversions.MetersPerSecondPerKnot,8:F0} kt" : "       —";
 
     /// <summary>
     /// A null value gives an 8-wide dash so the columns stay aligned.

@@ -46,7 +46,7 @@ public static class Firewall
             $"netsh advfirewall firewall delete rule name=all program=\"{program}\" & " +
             $"netsh advfirewall firewall delete rule name=\"{RuleName}\" & " +
             $"netsh advfirewall firewall add rule name=\"{RuleName}\" dir=in action=allow program=\"{program}\" " +
-            $"protocol=UDP localport={47432} remoteip=localsubnet profile=any enable=yes " +
+            $"protocol=UDP localport={CommandPort} remoteip=localsubnet profile=any enable=yes " +
             "description=\"PocketPanel app on your phone -> this bridge (local network only)\"";
         try
         {

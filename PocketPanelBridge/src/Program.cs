@@ -9,7 +9,7 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Net.Sockets;
-using PocketPanel.Bridge;
+using PocketPanel.Bridge.Core;
 
 namespace PocketPanel.Bridge;
 
@@ -40,7 +40,7 @@ static class Program
         System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
 
         bool console      = args.Contains("--console", StringComparer.OrdinalIgnoreCase);
-        bool startedByMsfs = args.Contains("--started-by-msfs", StringComparer.OrdinalIgnoreCase);
+        bool startedByMsfs = args.Contains(ExeXml.StartedByMsfsArgument, StringComparer.OrdinalIgnoreCase);
 
         // Console mode skips Windows Forms setup and the updater cleanup.
         if (!console)

@@ -123,15 +123,15 @@ public static class Updater
     {
         var start = new ProcessStartInfo(ExePath) { UseShellExecute = false };
         var arguments = args.ToList();
-        var wait = arguments.IndexOf("--wait-pid");
+        var wait = arguments.IndexOf(Program.WaitPidArgument);
         // Drops the first --wait-pid and the value after it (only the flag when it is last), then
         // every --updated, so relaunches do not pile them up. Example: "-x --wait-pid 12
         // --updated" becomes "-x --updated --wait-pid" plus this process id.
         if (wait >= 0) arguments.RemoveRange(wait, Math.Min(2, arguments.Count - wait));
-        arguments.RemoveAll(a => a == "--updated");
+        arguments.RemoveAll(a => a == Program.UpdatedArgument);
         foreach (var argument in arguments) start.ArgumentList.Add(argument);
-        start.ArgumentList.Add("--updated");
-        start.ArgumentList.Add("--wait-pid");
+        start.ArgumentList.Add(Program.UpdatedArgument);
+        start.ArgumentList.Add(Program.WaitPidArgument);
         start.ArgumentList.Add(Environment.ProcessId.ToString());
         Process.Start(start);
     }

@@ -57,7 +57,7 @@ public sealed record CommandPacket(
     /// </summary>
     public string DisplayName => new string((Name ?? "").Where(ch => !char.IsControl(ch)).ToArray())
         .Trim() is { Length: > 0 } value
-        ? value[..Math.Min(value.Length, 40)]
+        ? value[..Math.Min(value.Length, Commands.MaxNameLength)]
         : "Phone";
 
     public static CommandPacket? TryParse(ReadOnlySpan<byte> bytes)
@@ -72,18 +72,18 @@ public sealed record CommandPacket(
             return null;
         }
         // Only the exact type string and version 1 pass, and both comparisons are case-sensitive.
-        if (packet == null || packet.Type != "pocketpanel.command" || packet.Version is < 1 or > 1) return null;
+        if (packet == null || packet.Type != Commands.Type || packet.Version != Protocol.Version) return null;
         // Each command is checked only for the fields it needs: setQnh needs a finite pressure
         // from 900 to 1100 hPa, and flyTo needs finite coordinates within ±90 and ±180. Any
         // command not listed yields null.
         return packet.Command switch
         {
-            "setQnh" when packet.QnhHpa is { } qnh && double.IsFinite(qnh) && qnh is >= 900 and <= 1100 => packet,
-            "hello" => packet,
-            "flyTo" when packet.Latitude is { } lat && packet.Longitude is { } lon
+            Commands.SetQnh when packet.QnhHpa is { } qnh && double.IsFinite(qnh) && qnh is >= Commands.MinQnhHpa and <= Commands.MaxQnhHpa => packet,
+            Commands.Hello => packet,
+            Commands.FlyTo when packet.Latitude is { } lat && packet.Longitude is { } lon
                          && double.IsFinite(lat) && double.IsFinite(lon)
                          && Math.Abs(lat) <= 90 && Math.Abs(lon) <= 180 => packet,
-            "flyToStop" or "toggleCdi" => packet,
+            Commands.FlyToStop or Commands.ToggleCdi => packet,
             _ => null
         };
     }
@@ -93,7 +93,7 @@ public sealed record CommandPacket(
     /// toggleCdi; the name itself is not checked here.
     /// </summary>
     public static byte[] Simple(string command, long sequence, DateTimeOffset now) => JsonSerializer.SerializeToUtf8Bytes(
-        new CommandPacket(1, "pocketpanel.command", command, sequence, now.ToUnixTimeMilliseconds(), null),
+        new CommandPacket(Protocol.Version, Commands.Type, command, sequence, now.ToUnixTimeMilliseconds(), null),
         Options);
 
     /// <summary>
@@ -103,7 +103,7 @@ public sealed record CommandPacket(
     public static byte[] FlyTo(long sequence, DateTimeOffset now, double lat, double lon, string ident,
                                bool engage = true, double? altitudeMeters = null)
         => JsonSerializer.SerializeToUtf8Bytes(
-            new CommandPacket(1, "pocketpanel.command", "flyTo", sequence, now.ToUnixTimeMilliseconds(), null,
+            new CommandPacket(Protocol.Version, Commands.Type, Commands.FlyTo, sequence, now.ToUnixTimeMilliseconds(), null,
                               Latitude: lat, Longitude: lon, Ident: ident, Engage: engage,
                               AltitudeMeters: altitudeMeters),
             Options);
@@ -114,12 +114,12 @@ public sealed record CommandPacket(
     /// </summary>
     public double? TargetAltitudeFeet =>
         AltitudeMeters is { } m && double.IsFinite(m) && m is >= 0 and <= 18300
-            ? m / 0.3048
+            ? m / Conversions.MetersPerFoot
             : null;
 
     public static byte[] Hello(long sequence, DateTimeOffset now, string name)
         => JsonSerializer.SerializeToUtf8Bytes(
-            new CommandPacket(1, "pocketpanel.command", "hello", sequence,
+            new CommandPacket(Protocol.Version, Commands.Type, Commands.Hello, sequence,
                               now.ToUnixTimeMilliseconds(), null, name),
             Options);
 
@@ -128,6 +128,6 @@ public sealed record CommandPacket(
     /// TryParse.
     /// </summary>
     public static byte[] SetQnh(long sequence, DateTimeOffset now, double qnhHpa) => JsonSerializer.SerializeToUtf8Bytes(
-        new CommandPacket(1, "pocketpanel.command", "setQnh", sequence, now.ToUnixTimeMilliseconds(), qnhHpa),
+        new CommandPacket(Protocol.Version, Commands.Type, Commands.SetQnh, sequence, now.ToUnixTimeMilliseconds(), qnhHpa),
         Options);
 }

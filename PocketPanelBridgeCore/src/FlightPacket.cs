@@ -154,8 +154,8 @@ public sealed record FlightPacket(
         // counts as not paused. ToFrom maps a three-state flag: null gives null, true gives "TO"
         // and false gives "FROM".
         return new FlightPacket(
-            Version: 1,
-            Type: "pocketpanel.flight",
+            Version: Protocol.Version,
+            Type: Protocol.Type,
             Sequence: sequence,
             TimestampUnixMs: now.ToUnixTimeMilliseconds(),
             BridgeName: bridgeName,

@@ -34,7 +34,7 @@ public static class PacketCodec
             var packet = JsonSerializer.Deserialize<FlightPacket>(bytes, Options);
             // A literal JSON null, a different Type string or a Version above 1 is rejected; a
             // Version of 1 or lower passes.
-            if (packet is null || packet.Type != "pocketpanel.flight" || packet.Version > 1)
+            if (packet is null || packet.Type != Protocol.Type || packet.Version > Protocol.Version)
             {
                 return null;
             }
