@@ -4,9 +4,6 @@
  * by calling RuleExists.
  */
 using System.Diagnostics;
-using System.Net.Sockets;
-using Microsoft.FlightSimulator.SimConnect;
-using PocketPanel.Bridge.Core;
 using static PocketPanel.Bridge.Core.Protocol;
 
 namespace PocketPanel.Bridge;

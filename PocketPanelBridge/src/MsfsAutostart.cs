@@ -4,17 +4,9 @@
  * files count. IsEnabled reads them and SetEnabled rewrites them through ExeXml, both matching
  * against ExePath, the same path the firewall rule and the updater use.
  */
-using System.Buffers;
 using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Windows.Forms;
-using System.Xml.Linq;
-using Microsoft.FlightSimulator.SimConnect;
 using PocketPanel.Bridge.Core;
 
 namespace PocketPanel.Bridge;

@@ -3,8 +3,6 @@
  * address falls inside it by comparing masked octets.
  */
 using System.Net;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 
 namespace PocketPanel.Bridge.Core;
 
