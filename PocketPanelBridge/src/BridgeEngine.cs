@@ -149,7 +149,7 @@ public sealed class BridgeEngine : IDisposable
                     packet = packet with
                     {
                         FlyToIdent = _flyTo.Ident,
-                        FlyToDistanceNm = _flyTo.Active && _flyTo.DistanceNm is { } dNm ? Math.Round(dNm, 1) : null,
+                        FlyToDistanceNm = _flyTo.Active && _flyTo.DistanceNm is { } distance ? Math.Round(distance, 1) : null,
                         FlyToEnd = fresh ? _flyTo.LastEnd switch
                         {
                             FlyToEnd.Arrived => "arrived",
@@ -158,9 +158,9 @@ public sealed class BridgeEngine : IDisposable
                         } : null,
                         FlyToEndIdent = fresh ? _flyTo.LastEndIdent : null,
                         FlyToMode = !_flyTo.Active ? null : _flyTo.Engage ? "ap" : "guide",
-                        FlyToAltitudeMeters = _flyTo.Active && _flyTo.Engage && _flyTo.TargetAltitudeFeet is { } tA
-                            ? Math.Round(tA * Conversions.MetersPerFoot, 1) : null,
-                        AutopilotAvailable = Sim.LatestExtras is { } ep ? ep.AutopilotAvailable > 0.5 : null,
+                        FlyToAltitudeMeters = _flyTo.Active && _flyTo.Engage && _flyTo.TargetAltitudeFeet is { } targetAlt
+                            ? Math.Round(targetAlt * Conversions.MetersPerFoot, 1) : null,
+                        AutopilotAvailable = Sim.LatestExtras is { } latestExtras ? latestExtras.AutopilotAvailable > 0.5 : null,
                     };
                 }
 
@@ -230,7 +230,7 @@ public sealed class BridgeEngine : IDisposable
                     else if (!_flyTo.Engage)
                     {
                         // Pilot flies: switch the autopilot off (if it is on).
-                        var apOn = Sim.LatestExtras is { } msfsAp && msfsAp.AutopilotMaster > 0.5;
+                        var apOn = Sim.LatestExtras is { } extras && extras.AutopilotMaster > 0.5;
                         if (apOn) Sim.AutopilotOff();
                         mode = apOn
                             ? "autopilot OFF, heading bug only – pilot flies"
@@ -240,7 +240,7 @@ public sealed class BridgeEngine : IDisposable
                     {
                         // Hold the current altitude; if the user wants another one, climb/descend first and let
                         // UpdateFlyTo capture ALT at the target.
-                        Sim.EngageHeadingHold(Sim.LatestExtras is { } hh && hh.AutopilotMaster > 0.5);
+                        Sim.EngageHeadingHold(Sim.LatestExtras is { } extras && extras.AutopilotMaster > 0.5);
                         var current = Sim.Latest?.IndicatedAltitudeFeet ?? 0;
                         // Differences of 150 ft or less are held directly. For example, at 3020 ft
                         // a target of 3100 ft goes straight to ALT, while a target of 5000 ft
@@ -275,8 +275,8 @@ public sealed class BridgeEngine : IDisposable
                     // back, so each sender and sequence pair is acted on only the first time.
                     if (_once.FirstTime(sender.Address.ToString(), command.Sequence, now))
                     {
-                        var ok2 = Sim.ToggleCdiSource();
-                        LastCommand = $"{DateTime.Now:HH:mm:ss}  course needle GPS ↔ NAV1 ← {sender.Address}  {(ok2 ? "→ MSFS" : "(MSFS not connected)")}";
+                        var toggled = Sim.ToggleCdiSource();
+                        LastCommand = $"{DateTime.Now:HH:mm:ss}  course needle GPS ↔ NAV1 ← {sender.Address}  {(toggled ? "→ MSFS" : "(MSFS not connected)")}";
                     }
                     break;
             }

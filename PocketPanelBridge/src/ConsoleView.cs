@@ -124,7 +124,7 @@ public static class ConsoleView
             SimAirframe? air = sim.LatestAirframe;
             // ToApp is called even when either input is null, and each section below checks its
             // own input before printing.
-            AppSystems a2 = Conversions.ToApp(eng, air);
+            AppSystems systems = Conversions.ToApp(eng, air);
             sb.AppendLine();
             if (eng == null)
             {
@@ -132,15 +132,15 @@ public static class ConsoleView
             }
             else
             {
-                Row(sb, "Engine type", $"{a2.EngineType,8}", "");
-                Row(sb, "RPM / prop", FmtNum(a2.Rpm, "rpm"), FmtNum(a2.PropRpm, "rpm"));
-                Row(sb, "N1 / torque", FmtNum(a2.N1, "%"), FmtNum(a2.Torque, "%"));
-                Row(sb, "ITT / EGT", FmtNum(a2.Itt, "°C"), FmtNum(a2.Egt, "°C"));
-                Row(sb, "Oil temp / press", FmtNum(a2.OilTemp, "°C"), FmtNum(a2.OilPressure, "psi"));
+                Row(sb, "Engine type", $"{systems.EngineType,8}", "");
+                Row(sb, "RPM / prop", FmtNum(systems.Rpm, "rpm"), FmtNum(systems.PropRpm, "rpm"));
+                Row(sb, "N1 / torque", FmtNum(systems.N1, "%"), FmtNum(systems.Torque, "%"));
+                Row(sb, "ITT / EGT", FmtNum(systems.Itt, "°C"), FmtNum(systems.Egt, "°C"));
+                Row(sb, "Oil temp / press", FmtNum(systems.OilTemp, "°C"), FmtNum(systems.OilPressure, "psi"));
                 // Manifold pressure and fuel flow use one decimal, where FmtNum rounds to whole
                 // numbers.
-                Row(sb, "Manifold", a2.Manifold is double mp ? $"{mp,8:F1} inHg" : "       —", "");
-                Row(sb, "Fuel flow / total", a2.FuelFlowGph is double ff ? $"{ff,8:F1} gph" : "       —", FmtNum(a2.FuelGallons, "gal"));
+                Row(sb, "Manifold", systems.Manifold is double mp ? $"{mp,8:F1} inHg" : "       —", "");
+                Row(sb, "Fuel flow / total", systems.FuelFlowGph is double ff ? $"{ff,8:F1} gph" : "       —", FmtNum(systems.FuelGallons, "gal"));
             }
             if (air == null)
             {
@@ -148,15 +148,15 @@ public static class ConsoleView
             }
             else
             {
-                Row(sb, "Flaps", a2.FlapsDegrees is double fl ? $"{fl,8:F0} °" : "       —", "gear " + a2.Gear);
-                Row(sb, "AoA / stall AoA", a2.Alpha is double al ? $"{al,8:F1} °" : "       —", a2.StallAlpha is double sa ? $"{sa,8:F1} °" : "");
+                Row(sb, "Flaps", systems.FlapsDegrees is double fl ? $"{fl,8:F0} °" : "       —", "gear " + systems.Gear);
+                Row(sb, "AoA / stall AoA", systems.Alpha is double al ? $"{al,8:F1} °" : "       —", systems.StallAlpha is double sa ? $"{sa,8:F1} °" : "");
                 // StallWarning is compared to true, so both null and false show "no".
-                Row(sb, "Stall warning", a2.StallWarning == true ? "  STALL!" : "      no", "");
+                Row(sb, "Stall warning", systems.StallWarning == true ? "  STALL!" : "      no", "");
                 Row(sb, "Main bus (plain)", $"{air.BusVolts,8:F1} V", "");
                 // Each voltage reading gets its own row with the name padded to 34 characters, and
                 // a null value prints a dash.
-                foreach ((string name, double? vv) in sim.VoltageReadings)
-                    sb.AppendLine($"  {name,-34}{(vv is double v ? $"{v,6:F1} V" : "     —")}");
+                foreach ((string name, double? volts) in sim.VoltageReadings)
+                    sb.AppendLine($"  {name,-34}{(volts is double v ? $"{v,6:F1} V" : "     —")}");
                 // BestBusVolts is shown separately from the raw readings as the value actually
                 // used.
                 Row(sb, "→ bus voltage used", sim.BestBusVolts is double bv ? $"{bv,8:F1} V" : "       —", "");

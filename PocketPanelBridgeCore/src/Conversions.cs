@@ -40,7 +40,6 @@ public static class Conversions
     public static AppFlightData ToApp(SimSnapshot s)
     {
         string title = s.AircraftTitle.Trim();
-        bool paused = s.Paused;
         double airspeed = s.IndicatedAirspeedKnots * MetersPerSecondPerKnot;
         double ground = s.GroundSpeedKnots * MetersPerSecondPerKnot;
         double altitude = s.IndicatedAltitudeFeet * MetersPerFoot;
@@ -50,21 +49,18 @@ public static class Conversions
         double pitch = SimPitchSign * s.AttitudePitchDegrees;
         double bank = SimBankSign * s.AttitudeBankDegrees;
         double heading = Normalize360(s.HeadingIndicatorDegrees);
-        double alignedHeading = Normalize360(s.HeadingMagneticDegrees);
+        double magneticHeading = Normalize360(s.HeadingMagneticDegrees);
         // Feet per minute becomes meters per second: 500 fpm * 0.3048 / 60 = 2.54 m/s.
         double vertical = s.VerticalSpeedFeetPerMinute * MetersPerFoot / 60.0;
         double turnRate = SimTurnRateSign * s.TurnRateDegreesPerSecond;
         // The raw position is scaled to ±1 and clamped before conversion to degrees. For example,
         // 64 gives 0.504 * 11.5 ≈ 5.8 degrees, and anything past ±127 pins at ±11.5.
         double ball = SimBallSign * Math.Clamp(s.TurnBallPosition / 127.0, -1.0, 1.0) * AppBallFullDegrees;
-        double gForce = s.GForce;
-        double latitude = s.LatitudeDegrees;
-        double longitude = s.LongitudeDegrees;
         // Height above ground in meters, floored at 0; null when the sim value is NaN or infinite.
-        double? aoa = double.IsFinite(s.AltitudeAboveGroundFeet)
+        double? heightAboveGround = double.IsFinite(s.AltitudeAboveGroundFeet)
             ? Math.Max(0, s.AltitudeAboveGroundFeet * MetersPerFoot)
             : null;
-        return new AppFlightData(title, paused, airspeed, ground, altitude, pressure, pitch, bank, heading, alignedHeading, vertical, turnRate, ball, gForce, latitude, longitude, aoa);
+        return new AppFlightData(title, s.Paused, airspeed, ground, altitude, pressure, pitch, bank, heading, magneticHeading, vertical, turnRate, ball, s.GForce, s.LatitudeDegrees, s.LongitudeDegrees, heightAboveGround);
     }
 
     // SIM knots -> app meters per second; null when the sim reports no bug/limit (NaN).
@@ -201,11 +197,11 @@ public static class Conversions
         if (n.GpsDrivesNav1 > 0.5)
         {
             if (!double.IsFinite(n.GpsDesiredTrackDegrees)) return null;
-            // Drift is the signed magnetic-minus-true heading difference, added to the desired
-            // track. With magnetic 95 and true 100, drift is -5, so a track of 100 becomes 95.
+            // Variation is the signed magnetic-minus-true heading difference, added to the desired
+            // track. With magnetic 95 and true 100, variation is -5, so a track of 100 becomes 95.
             // With no true heading, no shift is applied.
-            double drift = headingTrue is { } ht ? NormalizeSigned(headingMagnetic - ht) : 0;
-            double bug = Normalize360(n.GpsDesiredTrackDegrees + drift);
+            double variation = headingTrue is { } ht ? NormalizeSigned(headingMagnetic - ht) : 0;
+            double bug = Normalize360(n.GpsDesiredTrackDegrees + variation);
             if (n.GpsActiveFlightPlan < 0.5)
                 // No active flight plan: the bug is shown but no needles
                 return new AppNav("GPS", bug, null, null, null);

@@ -188,10 +188,10 @@ public sealed class FlyToController
 
         // Eranto saadaan magneettisen ja todellisen suunnan erosta; ilman todellista
         // suuntaa erantoa ei huomioida.
-        var driftFromHeading = headingTrue is double hi ? Conversions.NormalizeSigned(headingMagnetic - hi) : 0;
+        var variation = headingTrue is double ht ? Conversions.NormalizeSigned(headingMagnetic - ht) : 0;
         // Example: a true bearing of 090, a magnetic heading of 100 and a true heading of 095 give
         // an offset of +5 and a computed heading of 095.
-        var computedHeading = Conversions.Normalize360(bearingTrue + driftFromHeading);
+        var computedHeading = Conversions.Normalize360(bearingTrue + variation);
 
         if (groundTrackMagnetic is double gt)
         {
